@@ -1,0 +1,18 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Runtime.Serialization;
+using Xunit;
+namespace QualeVan.Tests {
+public class LauncherTests {
+ // The window's own members, called as the launcher calls them on a form that is never shown.
+ internal static Launcher Window(string root){var l=(Launcher)FormatterServices.GetUninitializedObject(typeof(Launcher));GC.SuppressFinalize(l);typeof(Launcher).GetField("root",BindingFlags.NonPublic|BindingFlags.Instance).SetValue(l,root);return l;}
+ internal static object Call(object target,string name,params object[] arguments){try{return typeof(Launcher).GetMethod(name,BindingFlags.NonPublic|BindingFlags.Instance|BindingFlags.Static).Invoke(target,arguments);}catch(TargetInvocationException x){throw x.InnerException;}}
+ [Fact] public void QuoteDoublesTrailingBackslashesAndRefusesQuotes(){
+  Assert.Equal("\"C:\\Game\\\\\"",Call(null,"Quote",@"C:\Game\"));
+  Assert.Throws<IOException>(()=>Call(null,"Quote","C:\\Ga\"me"));}
+ [Fact] public void ReleaseTakesOnlyReleaseIdsUnderReleases(){
+  var window=Window("/games/qv");
+  Assert.Equal(Path.Combine("/games/qv","releases","20261201.3"),Call(window,"Release","20261201.3"));
+  Assert.Throws<IOException>(()=>Call(window,"Release",".."));}
+}}
