@@ -35,11 +35,11 @@ internal sealed class InstalledClient {
  internal static InstalledClient Inspect(string root){
   bool none=false;
   try{
-  var releases=Path.Combine(root,"releases");var stateFile=Path.Combine(root,".velvovo","state.json");
+  var releases=Path.Combine(root,"releases");var stateFile=Path.Combine(root,".mossmere","state.json");
   bool anyRelease=Directory.Exists(releases)&&Directory.GetFileSystemEntries(releases).Length>0;
   // The folder counts as empty only when the state file, every release entry and the support
   // marker are all absent. Any one leftover makes the folder a broken install instead.
-  none=!File.Exists(stateFile)&&!anyRelease&&!File.Exists(Path.Combine(root,".velvovo","support","full-client.txt"));
+  none=!File.Exists(stateFile)&&!anyRelease&&!File.Exists(Path.Combine(root,".mossmere","support","full-client.txt"));
   if(none)throw new InvalidDataException("No installed client; launcher-only folder");
   var state=Read(stateFile);Schema(state);string current=RequiredString(state,"current");
   if(!ReleaseId.IsMatch(current))throw new InvalidDataException("Invalid active release identifier");
