@@ -104,7 +104,7 @@ sealed class Launcher : Form {[DllImport("shell32.dll",CharSet=CharSet.Unicode)]
   if(!job.HasExited)return; job.WaitForExit(); int code=job.ExitCode; job.Dispose();job=null;
   // A successful bootstrap is only trusted after the files pass Inspect again. If they don't, the
   // run is treated as failed with exit code 1.
-  if(bootstrapOperation && code==0){try{var installed=InstalledClient.Inspect(root);installationBlocked=false;version.Text="Installed version: "+installed.Manifest["version"]+" · "+(renderer.SelectedIndex==1?"GL":"DX");}catch(Exception x){code=1;diagnosticDetails=x.ToString();status.Text="The installation is incomplete. Retry installation or choose a new folder.";}}
+  if(bootstrapOperation && code==0){try{var installed=InstalledClient.Inspect(root);installationBlocked=false;version.Text="Installed version: "+installed.Manifest["version"]+" · "+(renderer.SelectedIndex==1?"GL":"DX");}catch(Exception x){code=1;phase="error";diagnosticDetails=x.ToString();status.Text="The installation is incomplete. Retry installation or choose a new folder.";}}
   if(bootstrapOperation && code!=0){version.Text="Client installation not finished";progress.Style=ProgressBarStyle.Continuous;progress.Value=0;}
   // Exit codes 0 and 2 with phase "launched" mean the game was started. The launcher then waits up
   // to 20 seconds for its window.
