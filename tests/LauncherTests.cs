@@ -2,11 +2,13 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Runtime.Serialization;
+using System.Web.Script.Serialization;
 using Xunit;
 namespace QualeVan.Tests {
 public class LauncherTests {
  // The window's own members, called as the launcher calls them on a form that is never shown.
- internal static Launcher Window(string root){var l=(Launcher)FormatterServices.GetUninitializedObject(typeof(Launcher));GC.SuppressFinalize(l);typeof(Launcher).GetField("root",BindingFlags.NonPublic|BindingFlags.Instance).SetValue(l,root);return l;}
+ internal static Launcher Window(string root,bool privateTest=false){var l=(Launcher)FormatterServices.GetUninitializedObject(typeof(Launcher));GC.SuppressFinalize(l);Set(l,"root",root);Set(l,"privateTestInstall",privateTest);Set(l,"json",new JavaScriptSerializer());return l;}
+ static void Set(Launcher l,string name,object value){typeof(Launcher).GetField(name,BindingFlags.NonPublic|BindingFlags.Instance).SetValue(l,value);}
  internal static object Call(object target,string name,params object[] arguments){try{return typeof(Launcher).GetMethod(name,BindingFlags.NonPublic|BindingFlags.Instance|BindingFlags.Static).Invoke(target,arguments);}catch(TargetInvocationException x){throw x.InnerException;}}
  [Fact] public void QuoteDoublesTrailingBackslashesAndRefusesQuotes(){
   Assert.Equal("\"C:\\Game\\\\\"",Call(null,"Quote",@"C:\Game\"));
