@@ -17,7 +17,7 @@ sealed class UpdateServer : IDisposable {
   new Thread(()=>{try{for(;;){var c=listener.GetContext();lock(Requests)Requests.Add(c.Request.Url.AbsolutePath);var path=Path.Combine(Folder,c.Request.Url.AbsolutePath.TrimStart('/'));if(File.Exists(path)){var bytes=File.ReadAllBytes(path);c.Response.OutputStream.Write(bytes,0,bytes.Length);}else c.Response.StatusCode=404;c.Response.Close();}}catch(Exception){}}){IsBackground=true}.Start();}
  // The channel's newest release: each file under files/<sha256>, and its unsigned manifest.
  internal void Release(string host,string version){var files=new Dictionary<string,object>();Directory.CreateDirectory(Path.Combine(Folder,"files"));Directory.CreateDirectory(Path.Combine(Folder,host));
-  foreach(var file in EngineTests.Client){files[file.Key]=Sha(file.Value);File.WriteAllText(Path.Combine(Folder,"files",Sha(file.Value)),file.Value);}
+  foreach(var file in EngineTests.Client){var digest=Sha(file.Value);files[file.Key]=digest;File.WriteAllText(Path.Combine(Folder,"files",digest),file.Value);}
   File.WriteAllText(Path.Combine(Folder,host,"CLIENT-MANIFEST.json"),new JavaScriptSerializer().Serialize(new Dictionary<string,object>{{"schema",1},{"version",version},{"host",host},{"files",files}}));}
  internal static string Sha(string text){using(var sha=SHA256.Create())return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-","").ToLowerInvariant();}
  public void Dispose(){listener.Close();}
