@@ -49,9 +49,12 @@ try{
   $current=$state.current;$channel=if($state){(Read (Join-Path (Join-Path $releases $current) 'CLIENT-MANIFEST.json')).host}else{$ProfileHost}
   Report 'checking' "Checking the $channel channel for TEST updates..."
   $download=Join-Path $meta "manifest-$PID.download"
-  try{Invoke-WebRequest -UseBasicParsing -Uri "$base/$channel/CLIENT-MANIFEST.json" -OutFile $download;$m=Manifest $download}
-  catch{if($bootstrap -or !$state){throw};$warning="The update server could not be reached, so the installed version $current is used.";Write-Host "$warning ($($_.Exception.Message))"}
-  if(!$warning -and ($bootstrap -or $m.version -ne $current)){$current=Install $download $m}elseif(Test-Path -LiteralPath $download){Remove-Item -LiteralPath $download}
+  # Install moves the downloaded manifest into the release; whatever else happens, it goes.
+  try{
+   try{Invoke-WebRequest -UseBasicParsing -Uri "$base/$channel/CLIENT-MANIFEST.json" -OutFile $download;$m=Manifest $download}
+   catch{if($bootstrap -or !$state){throw};$warning="The update server could not be reached, so the installed version $current is used.";Write-Host "$warning ($($_.Exception.Message))"}
+   if(!$warning -and ($bootstrap -or $m.version -ne $current)){$current=Install $download $m}
+  }finally{if(Test-Path -LiteralPath $download){Remove-Item -LiteralPath $download}}
  }
  $version=$current
  if($PrepareOnly){Report 'ready' "Version $current is ready to play." 100;exit 0}
