@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Runtime.Serialization;
@@ -17,4 +18,9 @@ public class LauncherTests {
   var window=Window("/games/qv");
   Assert.Equal(Path.Combine("/games/qv","releases","20261201.3"),Call(window,"Release","20261201.3"));
   Assert.Throws<IOException>(()=>Call(window,"Release",".."));}
+ [Fact] public void PollSkipsAStatusFileThatIsEmptyOrLacksAField(){
+  var window=Window("/games/qv");var status=Path.Combine(InstalledClientTests.Folder(),"launcher-test.json");Set(window,"statusPath",status);
+  using(var job=Process.Start(new ProcessStartInfo("sleep","30"){UseShellExecute=false}))try{Set(window,"job",job);
+   foreach(var text in new[]{"","{\"phase\":\"checking\"}"}){File.WriteAllText(status,text);Call(window,"Poll");}
+  }finally{job.Kill();}}
 }}
