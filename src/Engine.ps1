@@ -38,15 +38,16 @@ function Install($download,$m){
  $id}
 try{
  if(Get-Process otclient_dx,otclient_gl -ErrorAction SilentlyContinue|Where-Object{$_.Path -and $_.Path.StartsWith($releases+[IO.Path]::DirectorySeparatorChar,[StringComparison]::OrdinalIgnoreCase)}){throw 'The TEST client is already running. Close it before updating.'}
- $state=if(Test-Path -LiteralPath $statePath){Read $statePath}
- # Install and Repair run the bootstrap copy: it always checks every file, and fails when the
- # server can't be reached.
+ # A state.json that can't be read is taken as none: Repair rewrites it.
+ $state=if(Test-Path -LiteralPath $statePath){try{Read $statePath}catch{}}
+ # Install and Repair run the bootstrap copy: it always checks every file, fails when the server
+ # can't be reached, and takes the channel of the profile that the launcher chose for it.
  $bootstrap=(Split-Path -Leaf $PSCommandPath) -eq 'Install-Client.ps1'
  if($Rollback){
   if(!$state.previous){throw 'No previous release to recover.'}
   Save $statePath (ConvertTo-Json @{schema=1;current=$state.previous;previous=$state.current});$current=$state.previous
  }else{
-  $current=$state.current;$channel=if($state){(Read (Join-Path (Join-Path $releases $current) 'CLIENT-MANIFEST.json')).host}else{$ProfileHost}
+  $current=$state.current;$channel=if($state -and !$bootstrap){(Read (Join-Path (Join-Path $releases $current) 'CLIENT-MANIFEST.json')).host}else{$ProfileHost}
   Report 'checking' "Checking the $channel channel for TEST updates..."
   $download=Join-Path $meta "manifest-$PID.download"
   # Install moves the downloaded manifest into the release; whatever else happens, it goes.

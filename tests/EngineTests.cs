@@ -49,10 +49,12 @@ public class EngineTests {
   using(var server=new UpdateServer()){server.Release("qualevan.org","20261201.1");server.Release("127.0.0.1","20261201.2");var root=InstalledClientTests.Folder();
    Assert.Equal(0,Run(root,"BootstrapEngine",server.Url,"DX"," -PrepareOnly",true));
    Assert.Equal("20261201.2",Json(root,"state.json")["current"]);Assert.Contains("\"127.0.0.1\"",File.ReadAllText(Release(root,"20261201.2","CLIENT-MANIFEST.json")));}}
- [Fact] public void RepairFetchesOnlyTheMissingFile(){
+ [Fact] public void RepairFetchesOnlyTheMissingFileAndRestoresALostManifestOrState(){
   using(var server=new UpdateServer()){var root=Installed(server);File.Delete(Release(root,"20261201.1","README.txt"));server.Requests.Clear();
    Assert.Equal(0,Run(root,"BootstrapEngine",server.Url,"DX"," -PrepareOnly"));
-   Assert.Equal(new[]{"/qualevan.org/CLIENT-MANIFEST.json","/files/"+UpdateServer.Sha("TEST\n")},server.Requests);Assert.Equal("TEST\n",File.ReadAllText(Release(root,"20261201.1","README.txt")));}}
+   Assert.Equal(new[]{"/qualevan.org/CLIENT-MANIFEST.json","/files/"+UpdateServer.Sha("TEST\n")},server.Requests);Assert.Equal("TEST\n",File.ReadAllText(Release(root,"20261201.1","README.txt")));
+   File.Delete(Release(root,"20261201.1","CLIENT-MANIFEST.json"));Assert.Equal(0,Run(root,"BootstrapEngine",server.Url,"DX"," -PrepareOnly"));Assert.True(File.Exists(Release(root,"20261201.1","CLIENT-MANIFEST.json")));
+   File.WriteAllText(Path.Combine(root,".mossmere","state.json"),"{");Assert.Equal(0,Run(root,"BootstrapEngine",server.Url,"DX"," -PrepareOnly"));Assert.Equal("20261201.1",Json(root,"state.json")["current"]);}}
  [Fact] public void AFileThatDoesNotMatchItsDigestFailsAndChangesNothing(){
   using(var server=new UpdateServer()){var root=Installed(server);var state=File.ReadAllText(Path.Combine(root,".mossmere","state.json"));
    File.Delete(Release(root,"20261201.1","README.txt"));File.WriteAllText(Path.Combine(server.Folder,"files",UpdateServer.Sha("TEST\n")),"tampered\n");
