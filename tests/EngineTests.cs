@@ -37,7 +37,7 @@ public class EngineTests {
  static string Installed(UpdateServer server){var root=InstalledClientTests.Folder();server.Release("qualevan.org","20261201.1");Assert.Equal(0,Run(root,"BootstrapEngine",server.Url,"DX"," -PrepareOnly"));return root;}
  // A downloaded file has no run bit here, so the test gives the game one.
  static void Runnable(string path){File.WriteAllText(path,Game);Start("chmod","+x "+path).WaitForExit();}
- static Process Start(string file,string arguments){return Process.Start(new ProcessStartInfo(file,arguments){UseShellExecute=false});}
+ internal static Process Start(string file,string arguments){return Process.Start(new ProcessStartInfo(file,arguments){UseShellExecute=false});}
  static string Started(string root,string id){var path=Release(root,id,"started");for(int i=0;i<100&&!File.Exists(path);i++)Thread.Sleep(100);return File.ReadAllText(path).Trim();}
  [Fact] public void InstallLandsThePublicReleaseWhereInspectReadsIt(){
   using(var server=new UpdateServer()){server.Release("127.0.0.1","20261201.2");var root=Installed(server);

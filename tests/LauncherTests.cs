@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Runtime.Serialization;
@@ -20,7 +19,7 @@ public class LauncherTests {
   Assert.Throws<IOException>(()=>Call(window,"Release",".."));}
  [Fact] public void PollSkipsAStatusFileThatIsEmptyOrLacksAField(){
   var window=Window("/games/qv");var status=Path.Combine(InstalledClientTests.Folder(),"launcher-test.json");Set(window,"statusPath",status);
-  using(var job=Process.Start(new ProcessStartInfo("sleep","30"){UseShellExecute=false}))try{Set(window,"job",job);
+  using(var job=EngineTests.Start("sleep","30"))try{Set(window,"job",job);
    foreach(var text in new[]{"","{\"phase\":\"checking\"}"}){File.WriteAllText(status,text);Call(window,"Poll");}
   }finally{job.Kill();}}
 }}
